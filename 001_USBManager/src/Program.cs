@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using NDesk.Options;
+using Mono.Options;
 
 namespace USBManager
 {
