@@ -4,7 +4,8 @@
  * import. The bridges "plugged in" are the lines of the file named by the environment variable
  * USBDRIVER_DEVICES, one a line, tab-separated:
  *   VID(hex)  PID(hex)  major.minor  device path  manufacturer  product  serial number
- * An opened bridge answers an echo-test report with the identical report.
+ * An opened bridge answers an echo-test report with the identical report. Calls give OK, or a
+ * negative code on failure.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -14,6 +15,8 @@
 
 #define OK 1
 #define ERROR (-1)
+#define NOT_INITIALISED (-2)
+#define TIMEOUT (-3)
 #define MAX_PATH 1024
 #define MAX_TEXT 128
 #define MAX_REPORT 1024
@@ -124,7 +127,7 @@ char16_t *USBDriver_GetLastError(void)
 
 int USBDriver_ScanForDevices(DEVICE *Devices, int *NumDevices)
 {
-    if (!Initialised) { SetError("Driver not initialised"); return ERROR; }
+    if (!Initialised) { SetError("Driver not initialised"); return NOT_INITIALISED; }
     *NumDevices = ReadBridges(Devices, *NumDevices);
     return OK;
 }
@@ -195,7 +198,7 @@ int USBDriver_Recv(HANDLE *Handle, uint8_t *Buffer, int Length, int Timeout)
 {
     (void)Timeout;
     if (!Handle) { SetError("Invalid handle"); return ERROR; }
-    if (Handle->PendingLength == 0) { SetError("Timeout waiting for a report"); return ERROR; }
+    if (Handle->PendingLength == 0) { SetError("Timeout waiting for a report"); return TIMEOUT; }
     memcpy(Buffer, Handle->Pending, Length < Handle->PendingLength ? Length : Handle->PendingLength);
     Handle->PendingLength = 0;
     return OK;

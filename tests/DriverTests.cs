@@ -28,6 +28,8 @@ namespace USBManager.Tests
             Driver.DeInit();
             Exception Error = Assert.Throws<Exception>(() => Driver.ScanForDevices(Devices, ref NumDevices));
             Assert.Equal("Failed to scan for devices: Driver not initialised", Error.Message);
+            Error = Assert.Throws<Exception>(() => new USBManager.USBDriver().ScanForDevices(new USBManager.USBDriver.DEVICE[10], 10));
+            Assert.Equal("Scan failed: Driver not initialised", Error.Message);
 
             Driver.Init("SWDLINK2.hex", "dfu-util", Value => 0);
             Driver.ScanForDevices(Devices, ref NumDevices);

@@ -61,9 +61,9 @@ namespace USBManager
                 { "reportlength=",     (string v) => ReportLength = int.Parse(v) },
                 { "commscheck=",       (string v) => CommsCheck = v }
 			};
-            // A non-numeric reportlength value makes int.Parse throw here, before the try block,
-            // so the exception is not caught by the error handler below.
-            p.Parse(Args);
+            // A non-numeric reportlength value makes int.Parse throw; it is reported like any other error.
+            try { p.Parse(Args); }
+            catch (Exception e) { Console.WriteLine("Error: " + e.Message); return; }
 
 			// Show banner
 			if (!NoBanner)
@@ -231,6 +231,7 @@ namespace USBManager
 			Proc.Start();
 			string output = Proc.StandardOutput.ReadToEnd();
 			Proc.WaitForExit();
+			Proc.Dispose();
 			Console.Write(output);
 			Console.WriteLine();
 		}
@@ -293,7 +294,7 @@ namespace USBManager
 
         /// <summary>
         /// Echo test: it sends one report and expects the identical bytes back. The device is
-        /// closed only on the success path, because an exception from Send or Receive skips Close.
+        /// closed even when Send or Receive throws.
         /// </summary>
         private void PerformCommsCheck(string SerialNumber, USBDriver.DEVICE Device, USBDriver Driver, int ReportLength)
         {
@@ -314,39 +315,44 @@ namespace USBManager
                 Request[i] = (Byte)i;
             }
 
-            // Echo it
-            Driver.Send(Handle, Request, ReportLength, 1000);
-
-            // Fill response buffer with a marker
-            for (int i = 0; i < ReportLength; i++)
+            try
             {
-                // Marker fill, so any bytes the driver leaves unwritten show up as mismatches
-                // instead of stale zeros.
-                Response[i] = 0xcc;
-            }
+                // Echo it
+                Driver.Send(Handle, Request, ReportLength, 1000);
 
-            // Receive the response
-            Driver.Receive(Handle, Response, ReportLength, 1000);
-
-            // Compare buffers
-            bool match = true;
-            // Only the first mismatching index is reported.
-            for (int i = 0; i < ReportLength; i++)
-            {
-                if (Response[i] != Request[i])
+                // Fill response buffer with a marker
+                for (int i = 0; i < ReportLength; i++)
                 {
-                    Console.WriteLine("FAILED: Mismatch at byte " + i);
-                    match = false;
-                    break;
+                    // Marker fill, so any bytes the driver leaves unwritten show up as mismatches
+                    // instead of stale zeros.
+                    Response[i] = 0xcc;
+                }
+
+                // Receive the response
+                Driver.Receive(Handle, Response, ReportLength, 1000);
+
+                // Compare buffers
+                bool match = true;
+                // Only the first mismatching index is reported.
+                for (int i = 0; i < ReportLength; i++)
+                {
+                    if (Response[i] != Request[i])
+                    {
+                        Console.WriteLine("FAILED: Mismatch at byte " + i);
+                        match = false;
+                        break;
+                    }
+                }
+                if (match)
+                {
+                    Console.WriteLine("Communications are OK");
                 }
             }
-            if (match)
+            finally
             {
-                Console.WriteLine("Communications are OK");
+                // Close device
+                Driver.Close(Handle);
             }
-
-            // Close device
-            Driver.Close(Handle);
 
             // Finish
             Console.WriteLine("Communications check finished");

@@ -4,8 +4,8 @@ using System;
 namespace USBManager
 {
     /// <summary>
-    /// Managed wrapper over the native USBDriver.dll. Each call that can fail checks for ERROR and
-    /// turns the native last-error text into an exception.
+    /// Managed wrapper over the native USBDriver.dll. Each call that can fail treats any result other
+    /// than OK as failure and turns the native last-error text into an exception.
     /// </summary>
     public class USBDriver
     {
@@ -104,7 +104,7 @@ namespace USBManager
         public int ScanForDevices(DEVICE[] Devices, int MaxDevices)
         {
             int ReturnValue = _USBDriver_ScanForDevices(Devices, ref MaxDevices);
-            if (ReturnValue == ERROR)
+            if (ReturnValue != OK)
             {
                 string Error = _USBDriver_GetLastError();
                 throw new System.Exception("Scan failed: " + Error);
@@ -130,7 +130,7 @@ namespace USBManager
         {
             IntPtr Handle;
             int ReturnValue = _USBDriver_Open(DevicePath, out Handle);
-            if (ReturnValue == ERROR)
+            if (ReturnValue != OK)
             {
                 string Error = _USBDriver_GetLastError();
                 throw new System.Exception("Open failed: " + Error);
@@ -146,7 +146,7 @@ namespace USBManager
         public void Close(USBHANDLE Handle)
         {
             int ReturnValue = _USBDriver_Close(Handle.Handle);
-            if (ReturnValue == ERROR)
+            if (ReturnValue != OK)
             {
                 string Error = _USBDriver_GetLastError();
                 throw new System.Exception("Close failed: " + Error);
@@ -165,7 +165,7 @@ namespace USBManager
             Marshal.Copy(Buffer, 0, unmanagedPointer, Length);
             int ReturnValue = _USBDriver_Send(Handle.Handle, unmanagedPointer, Length, Timeout);
             Marshal.FreeHGlobal(unmanagedPointer);
-            if (ReturnValue == ERROR)
+            if (ReturnValue != OK)
             {
                 string Error = _USBDriver_GetLastError();
                 throw new System.Exception("Send failed: " + Error);
@@ -183,7 +183,7 @@ namespace USBManager
             // is only reported after that.
             Marshal.Copy(unmanagedPointer, Buffer, 0, Length);
             Marshal.FreeHGlobal(unmanagedPointer);
-            if (ReturnValue == ERROR)
+            if (ReturnValue != OK)
             {
                 string Error = _USBDriver_GetLastError();
                 throw new System.Exception("Receive failed: " + Error);
