@@ -145,15 +145,13 @@ namespace USBManager
 						Console.WriteLine(Devices[i].DevicePath);
 						Console.WriteLine("  " + string.Format("{0}, {1}, Serial: {2}", Devices[i].Manufacturer, Devices[i].Product, Devices[i].SerialNumber));
                         Console.WriteLine("  " + string.Format("Bridge version {0}.{1}", Devices[i].BootloaderMajorVer, Devices[i].BootloaderMinorVer));
-						// These PID values match the constants in USBDriver but are repeated here
-						// as literals, so a new bridge type needs adding in both places.
-						if      (Devices[i].Pid == 0xF058) { Console.WriteLine("  SWD over LPC11U35"); }
-						else if (Devices[i].Pid == 0xF059) { Console.WriteLine("  SWD over Link2"); }
-						else if (Devices[i].Pid == 0xF060) { Console.WriteLine("  SWD over OpenSDA"); }
-                        else if (Devices[i].Pid == 0x0204) { Console.WriteLine("  CMSIS-DAP/DAP-Link"); }
-                        else if (Devices[i].Pid == 0x0090) { Console.WriteLine("  CMSIS-DAP/DAP-Link"); }
-                        else if (Devices[i].Pid == 0x0132) { Console.WriteLine("  CMSIS-DAP/DAP-Link"); }
-                        else if (Devices[i].Pid == 0x0143) { Console.WriteLine("  CMSIS-DAP/MCU-Link"); }
+						if      (Devices[i].Pid == USBDriver.PID_LPC11U35) { Console.WriteLine("  SWD over LPC11U35"); }
+						else if (Devices[i].Pid == USBDriver.PID_LPCLINK2) { Console.WriteLine("  SWD over Link2"); }
+						else if (Devices[i].Pid == USBDriver.PID_OPENSDA) { Console.WriteLine("  SWD over OpenSDA"); }
+                        else if (Devices[i].Pid == USBDriver.PID_FSC_DAPLINK) { Console.WriteLine("  CMSIS-DAP/DAP-Link"); }
+                        else if (Devices[i].Pid == USBDriver.PID_NXP_DAPLINK) { Console.WriteLine("  CMSIS-DAP/DAP-Link"); }
+                        else if (Devices[i].Pid == USBDriver.PID_NXP_DAPLINK2) { Console.WriteLine("  CMSIS-DAP/DAP-Link"); }
+                        else if (Devices[i].Pid == USBDriver.PID_NXP_MCULINK) { Console.WriteLine("  CMSIS-DAP/MCU-Link"); }
 						else { Console.WriteLine("  !!! Unknown bridge " + Devices[i].Pid + " !!!"); }
 						if (!NoBanner) { Console.WriteLine(); }
 					}
