@@ -237,12 +237,9 @@ namespace USBManager
 		/// <summary>
 		/// Relative names resolve against the current working directory, not the executable's
 		/// folder, so ".\\interfaces\\SWDLINK2.hex" depends on where the tool is started from.
-		/// assemblyPath is never read.
 		/// </summary>
 		private string GetAbsolutePath(string FileName)
 		{
-			var assemblyPath = Assembly.GetExecutingAssembly().CodeBase;
-
 			if (Path.IsPathRooted(FileName))
 			{
 				return FileName;
