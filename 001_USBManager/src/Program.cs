@@ -49,7 +49,7 @@ namespace USBManager
             // Default report length. A value below 2 makes the echo test fail, because it writes
             // two header bytes into the request.
             ReportLength = 64;
-            var p = new OptionSet()
+            var Options = new OptionSet()
 			{
 				{ "h|?|help",     v => ShowHelp = v != null },
 				{ "l|list",       v => List = v != null },
@@ -62,7 +62,7 @@ namespace USBManager
                 { "commscheck=",       (string v) => CommsCheck = v }
 			};
             // A non-numeric reportlength value makes int.Parse throw; it is reported like any other error.
-            try { p.Parse(Args); }
+            try { Options.Parse(Args); }
             catch (Exception e) { Console.WriteLine("Error: " + e.Message); return; }
 
 			// Show banner
